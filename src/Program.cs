@@ -15,7 +15,7 @@ namespace RDPGuard
         static int Main(string[] args)
         {
             // Started by the Service Control Manager as a service.
-            if (!Environment.UserInteractive)
+            if (!Environment.UserInteractive && args.Length == 0)
             {
                 ServiceBase.Run(new GuardService());
                 return 0;

@@ -95,7 +95,7 @@ namespace RDPGuard
         public ServiceControllerStatus? Status { get; private set; }
         public State State { get; private set; }
 
-        private static GuardState ToState(ServiceControllerStatus? s)
+        internal static GuardState ToState(ServiceControllerStatus? s)
         {
             if (s == null) return GuardState.NotInstalled;
             return s == ServiceControllerStatus.Running ? GuardState.Running : GuardState.Stopped;

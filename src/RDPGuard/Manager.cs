@@ -9,7 +9,7 @@ namespace RDPGuard
 {
     static class Manager
     {
-        public static string SelfPath { get { return System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName; } }
+        public static string SelfPath { get { return System.Reflection.Assembly.GetEntryAssembly().Location; } }
         public static bool IsSelfInstalled { get { return String.Equals(Path.GetFullPath(SelfPath), Path.GetFullPath(Paths.Exe), StringComparison.OrdinalIgnoreCase); } }
 
         public static ServiceControllerStatus? ServiceStatus()
