@@ -34,8 +34,9 @@ namespace RDPGuard
         public static LogonEvent Parse(EventRecord r, string log)
         {
             // Data fields by Name, whatever the namespace
-            var data = XElement.Parse(r.ToXml()).Descendants().Where(e => e.Name.LocalName == "Data")
-                .GroupBy(e => (string)e.Attribute("Name") ?? "").ToDictionary(g => g.Key, g => g.First().Value);
+            var data = new Dictionary<string, string>();
+            foreach (var d in XElement.Parse(r.ToXml()).Descendants().Where(e => e.Name.LocalName == "Data"))
+                data[(string)d.Attribute("Name") ?? ""] = d.Value;
             Func<string, string> get = name => { string v; return data.TryGetValue(name, out v) ? v : null; };
 
             var ev = new LogonEvent { User = get("TargetUserName"), Time = r.TimeCreated ?? DateTime.Now };
