@@ -82,7 +82,6 @@ namespace RDPGuard
             top.Controls.Add(logo);
             Controls.Add(tabs);
             Controls.Add(top);
-            LoadSettings();
         }
 
         private static ListView NewList(params object[] columns)
