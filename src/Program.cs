@@ -234,7 +234,7 @@ namespace RDPGuard
             switch ((action ?? "status").ToLowerInvariant())
             {
                 case "off": AccountLockout.Set(0, 0); break;
-                case "on": AccountLockout.Set(10, 10); break;
+                case "on": AccountLockout.Set(AccountLockout.DefaultThreshold, AccountLockout.DefaultMinutes); break;
             }
             Console.WriteLine("Windows 账户锁定: " + AccountLockout.Get());
             List<string> locked = AccountLockout.LockedAccounts();
