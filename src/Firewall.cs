@@ -52,8 +52,7 @@ namespace RDPGuard
                 {
                     EnsureRule(rules, RuleName(i), desc, 256, null, remote);
                     // 之前如果是按端口模式规则, UDP 分片要一起清掉
-                    object udp = Find(rules, UdpName(i));
-                    if (udp != null) { rules.Remove(UdpName(i)); }
+                    if (Find(rules, UdpName(i)) != null) { rules.Remove(UdpName(i)); }
                 }
                 else
                 {
@@ -72,8 +71,8 @@ namespace RDPGuard
                                int protocol, string port, string remote)
         {
             dynamic r = Find(rules, name);
-            bool ok = (r != null);
-            if (ok) { ok = (((string)r.Description) == desc); }
+            bool ok = r != null;
+            if (ok) { ok = (string)r.Description == desc; }
 
             if (ok)
             {

@@ -149,7 +149,7 @@ namespace RDPGuard
                         case "6": TailLog(40); break;
                         case "7": RunForeground(); break;
                         case "8":
-                            if ((Prompt("确认卸载? (y/N): ").Trim().ToLowerInvariant()) == "y") Uninstall();
+                            if (Prompt("确认卸载? (y/N): ").Trim().ToLowerInvariant() == "y") Uninstall();
                             break;
                         case "9": Update(false, true); break;
                         default: Console.WriteLine("无效选项"); break;
